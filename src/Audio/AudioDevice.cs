@@ -124,7 +124,7 @@ namespace FENLAFEN.Audio
             // the buffer.
             for (int tIndex = 0; tIndex < tTotalPlayBackSamples - 3; tIndex += 4)
             {
-                if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE_WAVE)
+                if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE)
                 {
                     // tSampleRate counts the frames written so far, so t is their time in seconds.
                     double t = (double)tSampleRate / (double)renderSampleRate;

@@ -65,7 +65,7 @@ namespace FENLAFEN.Audio
             {
                 {
                     var time = (double) m_totalTime / (double) playbackSampleRate;
-                    if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE_WAVE) 
+                    if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE) 
                     {
                         sample = (short)(Math.Sin(2 * Math.PI * waveFrequency * time) * negSample);
                     }
