@@ -899,26 +899,45 @@ namespace FENLAFEN.Audio
 
         void startIntraPacketTimeout()
         {
+            intraPacketTimeoutStarted = true;
+            m_intraPacketTimer.Start();
         }
 
         void startInterPacketTimeout()
         {
+            interPacketTimeoutStarted = true;
+            m_interPacketTimer.Start();
         }
 
         void startTransactionTimeout()
         {
+            interTransactionTimeoutStarted = true;
+            m_interTransactionTimer.Start();
         }
 
+        // resetEverything cancels before openDevice has made the timers.
         void cancelIntraPacketTimeout()
         {
+            intraPacketTimeoutStarted = false;
+            if (m_intraPacketTimer != null) {
+                m_intraPacketTimer.Stop();
+            }
         }
 
         void cancelInterPacketTimeout()
         {
+            interPacketTimeoutStarted = false;
+            if (m_interPacketTimer != null) {
+                m_interPacketTimer.Stop();
+            }
         }
 
         void cancelTransactionTimeout()
         {
+            interTransactionTimeoutStarted = false;
+            if (m_interTransactionTimer != null) {
+                m_interTransactionTimer.Stop();
+            }
         }
 
         void cancelTransmissionTimeouts()
@@ -1016,8 +1035,7 @@ namespace FENLAFEN.Audio
             if (! m_isOpened) {
                 return;
             }
-            // The timers are dropped without being stopped here, so any delay already running
-            // keeps its own task.
+            // The timers are stopped before they are dropped.
             cancelTransmissionTimeouts();
             m_intraPacketTimer = null;
             m_interPacketTimer = null;
