@@ -81,8 +81,12 @@ namespace FENLAFEN.Audio
             // ends.
             while (_isRecording || _recordedAudioBuffer.Count > 0)
             {
-                // Block the current thread until it can take a data from the consuming collection
-                rawPCMData = _recordedAudioBuffer.Take();
+                // Wait a while for a buffer, then look again whether recording has stopped, so the
+                // task ends and does not hold its thread for good.
+                if (!_recordedAudioBuffer.TryTake(out rawPCMData, 100))
+                {
+                    continue;
+                }
                 
                 // Synchronously invoke the captured audio handler
                 _audioCapturedEventHandler.Invoke(new AudioBufferCapturedEventArgs(rawPCMData.Buffer, rawPCMData.BytesRecorded, rawPCMData.NumberOfChannels));
