@@ -61,5 +61,16 @@ namespace FENLAFEN.Tests
             Assert.Equal(17.5f, config.getUpper3BitLimit());
             Assert.Equal(1024, config.getMaxBitPosition());
         }
+
+        [Fact]
+        public void DescriptionShowsTheValues()
+        {
+            string text = AudioReaderConfiguration.getDefaultConfiguration().toString();
+            Assert.Contains("readerBaud\t= 7350\n", text);
+            Assert.Contains("inputSampleRateInHz\t= 44100\n", text);
+            Assert.Contains("halfBitLimit\t= 3\n", text);
+            Assert.Contains("logicInverted\t= False\n", text);
+            Assert.Contains("commandOutputLogic\t= NON_INVERTED_AND_INVERTED\n", text);
+        }
     }
 }
