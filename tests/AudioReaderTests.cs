@@ -227,7 +227,7 @@ namespace FENLAFEN.Tests
             Thread.Sleep(50);
             reader.closeDevice();
             Thread.Sleep(500);
-            Assert.Equal(new[] { "state Connected", "state Disconnected" }, EventsUntil("none"));
+            Assert.Equal(new[] { "state Connected", "state Disconnected" }, EventsUntil("state Disconnected"));
         }
 
         [Fact]
