@@ -16,7 +16,7 @@ namespace FENLAFEN.Tests
     public class AudioReaderTests : IDisposable
     {
         private string m_folder = Directory.CreateTempSubdirectory().FullName;
-        private List<string> m_events = new List<string>();
+        private EventLog m_events = new EventLog();
 
         public void Dispose()
         {
@@ -45,44 +45,21 @@ namespace FENLAFEN.Tests
             {
                 reader.setConfigurationParams(settings);
             }
-            reader.DeviceEventStateChange += (sender, state) => Record("state " + state);
-            reader.DeviceEventDataStart += (sender, e) => Record("start");
-            reader.DeviceEventDataChange += (sender, data) => Record("data " + BitConverter.ToString(data));
-            reader.DeviceEventDataError += (sender, error) => Record("error " + error);
-            reader.DeviceEventDataSample += (sender, sample) => Record("sample " + sample);
+            reader.DeviceEventStateChange += (sender, state) => m_events.Add("state " + state);
+            reader.DeviceEventDataStart += (sender, e) => m_events.Add("start");
+            reader.DeviceEventDataChange += (sender, data) => m_events.Add("data " + BitConverter.ToString(data));
+            reader.DeviceEventDataError += (sender, error) => m_events.Add("error " + error);
+            reader.DeviceEventDataSample += (sender, sample) => m_events.Add("sample " + sample);
             Assert.True(reader.openDevice());
             return reader;
         }
 
-        private void Record(string e)
-        {
-            lock (m_events)
-            {
-                m_events.Add(e);
-            }
-        }
-
         /// <summary>
-        /// The events so far but the samples, once the given one has come or 3 s have passed.
+        /// The events but the samples, once the given one has come or 3 s have passed.
         /// </summary>
         private List<string> EventsUntil(string last)
         {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < 3000)
-            {
-                lock (m_events)
-                {
-                    if (m_events.Contains(last))
-                    {
-                        break;
-                    }
-                }
-                Thread.Sleep(10);
-            }
-            lock (m_events)
-            {
-                return m_events.Where(e => !e.StartsWith("sample")).ToList();
-            }
+            return m_events.Until(last).Where(e => !e.StartsWith("sample")).ToList();
         }
 
         [Fact]
@@ -155,7 +132,7 @@ namespace FENLAFEN.Tests
             AudioReader reader = OpenReader(null, input);
             Thread.Sleep(600);
             reader.closeDevice();
-            Assert.Equal(new[] { "sample 1", "sample 11", "sample 21" }, m_events.Where(e => e.StartsWith("sample")));
+            Assert.Equal(new[] { "sample 1", "sample 11", "sample 21" }, m_events.Until("state Disconnected").Where(e => e.StartsWith("sample")));
         }
 
         private static int Occurrences(List<short> samples, List<short> part)

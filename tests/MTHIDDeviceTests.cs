@@ -18,7 +18,7 @@ namespace FENLAFEN.Tests
     {
         private const ushort VID = 0x0801;
         private string m_folder = Directory.CreateTempSubdirectory().FullName;
-        private List<string> m_events = new List<string>();
+        private EventLog m_events = new EventLog();
 
         public MTHIDDeviceTests()
         {
@@ -52,38 +52,10 @@ namespace FENLAFEN.Tests
 
         private MTHIDDevice Listen(MTHIDDevice device)
         {
-            device.StateChanged += isConnected => Record("state " + isConnected);
-            device.InputReportReceived += data => Record("input " + BitConverter.ToString(data));
-            device.FeatureReportReceived += data => Record("feature " + BitConverter.ToString(data));
+            device.StateChanged += isConnected => m_events.Add("state " + isConnected);
+            device.InputReportReceived += data => m_events.Add("input " + BitConverter.ToString(data));
+            device.FeatureReportReceived += data => m_events.Add("feature " + BitConverter.ToString(data));
             return device;
-        }
-
-        private void Record(string e)
-        {
-            lock (m_events)
-            {
-                m_events.Add(e);
-            }
-        }
-
-        private List<string> EventsUntil(string last)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < 3000)
-            {
-                lock (m_events)
-                {
-                    if (m_events.Contains(last))
-                    {
-                        break;
-                    }
-                }
-                Thread.Sleep(10);
-            }
-            lock (m_events)
-            {
-                return new List<string>(m_events);
-            }
         }
 
         [Fact]
@@ -113,9 +85,13 @@ namespace FENLAFEN.Tests
 
             Assert.True(device.Open(path));
             Assert.Equal(new[] { "state True", "input 01-02-03-04-05-06-07-08", "input 09-0A-0B-0C-0D-0E-0F-10",
-                "input 11-12-13-14-15-16-17-18", "state False" }, EventsUntil("state False"));
+                "input 11-12-13-14-15-16-17-18", "state False" }, m_events.Until("state False"));
             Assert.False(Listen(new MTHIDDevice()).Open(Path.Combine(m_folder, "hid#vid_0801&pid_0011#9")));
-            Assert.Equal(5, m_events.Count);
+            Assert.Equal(5, m_events.Until("state False").Count);
+
+            string noCaps = AddDevice("hid#vid_0801&pid_0011#2", new byte[0]);
+            File.Delete(Path.Combine(noCaps, "caps"));
+            Assert.Contains("GetPreparsedData failed", Assert.Throws<HIDDeviceException>(() => new MTHIDDevice().Open(noCaps)).Message);
         }
 
         [Fact]
@@ -130,9 +106,9 @@ namespace FENLAFEN.Tests
             SynchronizationContext.SetSynchronizationContext(null);
             Assert.True(device.Open(path));
             Thread.Sleep(100);
-            Assert.Equal(new[] { "state True" }, EventsUntil("state True"));
+            Assert.Equal(new[] { "state True" }, m_events.Until("state True"));
             device.Close();
-            Assert.Equal(new[] { "state True", "state False" }, EventsUntil("state False"));
+            Assert.Equal(new[] { "state True", "state False" }, m_events.Until("state False"));
         }
 
         [Fact]
@@ -145,8 +121,10 @@ namespace FENLAFEN.Tests
 
             Assert.True(device.SendData(new byte[] { 0xAA, 0xBB }));
             Assert.Equal(new byte[] { 1, 0xAA, 0xBB, 0, 0, 0, 0, 0, 0 }, File.ReadAllBytes(Path.Combine(emvSwipe, "feature")));
-            Assert.Contains("feature AA-BB-00-00-00-00-00-00", m_events);
+            Assert.Contains("feature AA-BB-00-00-00-00-00-00", m_events.Until("feature AA-BB-00-00-00-00-00-00"));
             Assert.False(device.SendData(new byte[0]));
+            // Longer than the feature report holds.
+            Assert.False(device.SendData(new byte[9]));
 
             MTHIDDevice other = new MTHIDDevice();
             other.Open(swipe);
