@@ -3,7 +3,6 @@
 // variable HID_DEVICES: a folder's full path is its device path, and opening it opens the
 // folder's "input" file, the input reports the device sends.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
