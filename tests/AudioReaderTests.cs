@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using FENLAFEN.Audio;
 using Xunit;
@@ -205,6 +206,27 @@ namespace FENLAFEN.Tests
             reader.closeDevice();
             Thread.Sleep(500);
             Assert.Equal(new[] { "state Connected", "state Disconnected" }, EventsUntil("state Disconnected"));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private WeakReference OpenAndClose()
+        {
+            AudioReader reader = OpenReader(null, null);
+            Thread.Sleep(200);
+            reader.closeDevice();
+            return new WeakReference(reader);
+        }
+
+        [Fact]
+        public void ClosedReaderIsLetGo()
+        {
+            // The capture consumer must end after close; one left waiting holds its pool thread,
+            // and the reader with it, for good.
+            WeakReference reader = OpenAndClose();
+            Thread.Sleep(300);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(reader.IsAlive);
         }
 
         [Fact]
