@@ -119,8 +119,9 @@ namespace FENLAFEN.Audio
             int tSampleIndex = 0;
             int tSampleRate = 0;
 
-            // size  = renderSampleRate * 2(left and right channel) * sizeof(INT16) / 10 (every 1/10 of a sec)
-            int tTotalPlayBackSamples = tSamplesPerOscillation * 2 * 2 * (waveFreq / 10);
+            // size  = renderSampleRate * 2(left and right channel) * sizeof(INT16) / 10 (every 1/10 of a sec),
+            // and one whole oscillation below 10 Hz
+            int tTotalPlayBackSamples = tSamplesPerOscillation * 2 * 2 * Math.Max(1, waveFreq / 10);
 
             m_loopedPlaybackBuffer = new byte[tTotalPlayBackSamples];
 

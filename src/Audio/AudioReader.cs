@@ -55,8 +55,9 @@ namespace FENLAFEN.Audio
             m_totalTime = 0;
             // Buffer length is period * 2 bytes per sample * 2 channels * (frequency / 10), so it
             // holds one tenth of a second of stereo audio when the frequency divides the rate
-            // evenly. For example, 44100 Hz and 2205 Hz give period 20 and 80 * 220 = 17600 bytes.
-            m_playbackBufferSize = (int)(period * 2 * 2 * (waveFrequency / 10));
+            // evenly, and one whole period below 10 Hz. For example, 44100 Hz and 2205 Hz give
+            // period 20 and 80 * 220 = 17600 bytes.
+            m_playbackBufferSize = (int)(period * 2 * 2 * Math.Max(1, waveFrequency / 10));
             m_playbackBuffer = new byte[(int)m_playbackBufferSize];
 
             // Each step writes one stereo frame of two little-endian 16-bit samples. The -3 bound
