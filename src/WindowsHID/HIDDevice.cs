@@ -218,9 +218,10 @@ namespace FENLAFEN.WindowsHID
                     }
                     catch (System.IO.IOException ex)
                     {
-                        // IO errors leave the loop without changing connected state, so no
-                        // disconnect event is raised here.
+                        // An IO error, such as the device being unplugged, ends the loop as a
+                        // disconnect.
                         nRead = 0;
+                        SetConnected(false);
                         return;
                     }
                     catch (Exception ex)
@@ -499,7 +500,7 @@ namespace FENLAFEN.WindowsHID
                                             nLength = nPos;
                                             break;
                                         }
-                                        else if (szTemp[nPos] == 0 && szTemp[nPos - 1] == 0)
+                                        else if (szTemp[nPos] == 0 && szTemp[nPos + 1] == 0)
                                         {
                                             nLength = nPos;
                                             break;
