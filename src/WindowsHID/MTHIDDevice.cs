@@ -185,20 +185,23 @@ namespace FENLAFEN.WindowsHID
         {
             // Handlers run on the thread that finished the read or the feature call, not on the
             // caller's thread.
-            if (FeatureReportReceived != null)
-                FeatureReportReceived(data);
+            ReportHandler handler = FeatureReportReceived;
+            if (handler != null)
+                handler(data);
         }
 
         protected override void HandleInputReportDataReceived(byte[] data)
         {
-            if (InputReportReceived != null)
-                InputReportReceived(data);
+            ReportHandler handler = InputReportReceived;
+            if (handler != null)
+                handler(data);
         }
 
         protected override void HandleStateChanged(bool isConnected)
         {
-            if (StateChanged != null)
-                StateChanged(isConnected);
+            StateHandler handler = StateChanged;
+            if (handler != null)
+                handler(isConnected);
         }
 
         protected override void Dispose(bool bDisposing)
