@@ -44,21 +44,18 @@ namespace FENLAFEN.Audio
             // below would then divide by zero.
             int period = playbackSampleRate / waveFrequency;
             int halfperiod = period / 2;
-            // posSample gets the most negative value and negSample the most positive. The names
-            // are reversed, but the square wave only needs the two extremes.
-            short posSample = (short)(Math.Pow(2, 15) * -1);
-            short negSample = (short)(Math.Pow(2, 15) - 1);
-            short sample = posSample;
-            bool positiveSampleSent = true;
-            int counter = 0;
+            short minSample = short.MinValue;
+            short maxSample = short.MaxValue;
+            short sample = minSample;
+            bool minSampleSent = true;
 
             m_totalTime = 0;
             // Buffer length is period * 2 bytes per sample * 2 channels * (frequency / 10), so it
             // holds one tenth of a second of stereo audio when the frequency divides the rate
             // evenly, and one whole period below 10 Hz. For example, 44100 Hz and 2205 Hz give
             // period 20 and 80 * 220 = 17600 bytes.
-            m_playbackBufferSize = (int)(period * 2 * 2 * Math.Max(1, waveFrequency / 10));
-            m_playbackBuffer = new byte[(int)m_playbackBufferSize];
+            m_playbackBufferSize = period * 2 * 2 * Math.Max(1, waveFrequency / 10);
+            m_playbackBuffer = new byte[m_playbackBufferSize];
 
             // Each step writes one stereo frame of two little-endian 16-bit samples. The -3 bound
             // keeps i + 3 inside the buffer.
@@ -68,23 +65,22 @@ namespace FENLAFEN.Audio
                     var time = (double) m_totalTime / (double) playbackSampleRate;
                     if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE) 
                     {
-                        sample = (short)(Math.Sin(2 * Math.PI * waveFrequency * time) * negSample);
+                        sample = (short)(Math.Sin(2 * Math.PI * waveFrequency * time) * maxSample);
                     }
                     else 
                     {
                         // The square wave flips level every halfperiod samples, counting from
-                        // m_totalTime = 0, so it starts on the negSample half.
+                        // m_totalTime = 0, so it starts on the maxSample half.
                         if (m_totalTime % halfperiod == 0) 
                         {
-                            counter = 0;
-                            positiveSampleSent = ! positiveSampleSent;
-                            if (positiveSampleSent == true) 
+                            minSampleSent = ! minSampleSent;
+                            if (minSampleSent == true) 
                             {
-                                sample = posSample;
+                                sample = minSample;
                             }
                             else 
                             {
-                                sample = negSample;
+                                sample = maxSample;
                             }
                         }
                     }
@@ -124,7 +120,6 @@ namespace FENLAFEN.Audio
                     }
                 }
                 m_totalTime++;
-                counter++;
             }
 
         }
