@@ -169,16 +169,15 @@ namespace FENLAFEN.Audio
         /// the decoder. Any exception is swallowed so a bad buffer drops that buffer and nothing
         /// more.
         /// </summary>
-        void processRecordedData(byte[] dataBuffer, int bufferSize, int numChannels)
+        void processRecordedData(byte[] dataBuffer, int bytesRead, int numChannels)
         {
-            int bytesRead = bufferSize;
             if (bytesRead > 0)
             {
                 try
                 {                
                     // An odd byte count drops the trailing byte, since BlockCopy copies bytesRead
                     // bytes into a short array of bytesRead / 2 elements.
-                    int shortsRead = (int) (bytesRead / 2);
+                    int shortsRead = bytesRead / 2;
                     var shortBuffer = new short[shortsRead];
 
                     if (shortBuffer != null && shortBuffer.Length >= shortsRead)
@@ -195,11 +194,9 @@ namespace FENLAFEN.Audio
                         // listeners can show the signal level without an event per sample.
                         if (m_updateCount++ % UPDATE_INTERVAL == 0) 
                         {
-                            short updateSample;
-                            updateSample = shortBuffer[0];
                             if (DeviceEventDataSample != null) 
                             {
-                                DeviceEventDataSample(this, updateSample);
+                                DeviceEventDataSample(this, shortBuffer[0]);
                             }
                         }
                     }
@@ -215,22 +212,22 @@ namespace FENLAFEN.Audio
         {
             // Starts from the previous level, so a sample between the two thresholds keeps the old
             // level. This gives hysteresis and stops noise around zero from toggling the level.
-            short faultLevel = lastLevel;
+            short level = lastLevel;
 
             short logicHigh = m_configuration.getLogicHigh();
             short logicLow = m_configuration.getLogicLow();
             bool isLogicInverted = m_configuration.isLogicInverted();
 
             if (audioSample > m_configuration.getHighComparatorThreshold()) {
-                faultLevel = logicHigh;
+                level = logicHigh;
                 // With inverted logic the result is logicHigh - level: high maps to 0, and low
                 // maps to logicHigh - logicLow.
-                if (isLogicInverted) faultLevel = (short) (logicHigh - faultLevel);
+                if (isLogicInverted) level = (short) (logicHigh - level);
             } else if (audioSample < m_configuration.getLowComparatorThreshold()) {
-                faultLevel = logicLow;
-                if (isLogicInverted) faultLevel = (short) (logicHigh - faultLevel);
+                level = logicLow;
+                if (isLogicInverted) level = (short) (logicHigh - level);
             }
-            return faultLevel;
+            return level;
         }
 
         // Receiver initializer
@@ -243,7 +240,7 @@ namespace FENLAFEN.Audio
             {
                 for (int i = 0; i < rxData.Length; i++)
                 {
-                    rxData[i] = new byte ();
+                    rxData[i] = 0;
                 }
             }
             else
@@ -331,7 +328,7 @@ namespace FENLAFEN.Audio
                     if ((sampleCount - 1 > m_configuration.getLowerSyncSampleLimit()) && (sampleCount - 1 < m_configuration.getUpperSyncSampleLimit())) {
                         l0_State = L0_STATES.DATA;
                         sampleCount = 1;
-                        bitPos = (short)0x01;
+                        bitPos = 0x01;
                         dataByte = 0;
                         initPacket();
                     } else {
@@ -353,9 +350,7 @@ namespace FENLAFEN.Audio
                             //
                             bitPos = (bitPos << 1);
                             numberOfIterations++;
-                            var by6 = 6 * numberOfIterations;
-                            //
-                            sampleCount -= by6;
+                            sampleCount -= 6 * numberOfIterations;
                             //
                         } while (sampleCount > m_configuration.getHalfBitLimit());
                         if (bitPos > m_configuration.getMaxBitPosition()) 
@@ -368,7 +363,7 @@ namespace FENLAFEN.Audio
                             // (bit 9). The eight bits between them form one raw byte.
                             if ((dataByte & 0x201) == 0x200) {
                                 sampleCount = 1;
-                                bitPos = (short) 0x01;
+                                bitPos = 0x01;
 
                                 processBytes((byte)((dataByte >> 1) & 0x00ff));
                                 dataByte = 0;
@@ -402,15 +397,14 @@ namespace FENLAFEN.Audio
         static byte decodeManchesterByte(byte b)
         {
             byte decodedByte = 0;
-            byte biPos = 0x01;
-            // Loops four times, for biPos = 1, 2, 4, 8, one time per 2-bit pair.
-            for (biPos = 1; biPos <= 8; biPos <<= 1) {
-                byte threeBits = (byte)(b & 3);
-                if ((threeBits == 0) || (threeBits == 3)) {
-                    return (byte) 0xff;
+            // Loops four times, for decodedBit = 1, 2, 4, 8, one time per 2-bit pair.
+            for (byte decodedBit = 1; decodedBit <= 8; decodedBit <<= 1) {
+                byte bitPair = (byte)(b & 3);
+                if ((bitPair == 0) || (bitPair == 3)) {
+                    return 0xff;
                 }
-                if ((threeBits & 2) == 2) {
-                    decodedByte |= biPos;
+                if ((bitPair & 2) == 2) {
+                    decodedByte |= decodedBit;
                 }
                 b >>= 2;
             }
@@ -424,9 +418,9 @@ namespace FENLAFEN.Audio
         /// </summary>
         void processBytes(byte rawByte)
         {
-            byte atempDataByte = decodeManchesterByte(rawByte);
+            byte decodedByte = decodeManchesterByte(rawByte);
 
-            if (atempDataByte == (byte) 0xff) {
+            if (decodedByte == 0xff) {
                 reset_L0();
                 return;
             }
@@ -443,7 +437,7 @@ namespace FENLAFEN.Audio
                         lastPacketReceived = true;
                     }
                     // The first packet of a transaction resets the data index and may raise
-                    // DataStart. In the FIRST_REAL_BYTE and default alert modes it returns before
+                    // DataStart. In the FIRST_REAL_BYTE and NEVER alert modes it returns before
                     // parsing the packet, so the rest of that packet is not parsed.
                     if (firstPacketReceived == true) {
                         firstPacketReceived = false;
@@ -458,7 +452,7 @@ namespace FENLAFEN.Audio
 
                                 firstPacketReceivedAcknowledged = true;
                                 return;
-                            } else if (m_configuration.getTransmissionAlertMode() == default(AudioReaderConfiguration.TRANSMISSION_ALERT_MODE)) {
+                            } else if (m_configuration.getTransmissionAlertMode() == AudioReaderConfiguration.TRANSMISSION_ALERT_MODE.NEVER) {
                                 firstPacketReceivedAcknowledged = true;
                                 return;
                             }
@@ -491,7 +485,7 @@ namespace FENLAFEN.Audio
                 }
                 break;
             case PACKET_STATES.PACKET_NUM:
-                currentPacketNum = atempDataByte;
+                currentPacketNum = decodedByte;
                 // Packet numbers must arrive in order 0 to 15 and wrap. Any gap or repeat aborts
                 // the transaction.
                 if (currentPacketNum != expectedPacketNum) {
@@ -512,13 +506,13 @@ namespace FENLAFEN.Audio
                 calcChecksum -= currentPacketNum;
                 return;
             case PACKET_STATES.PACKET_LENGTH_A:
-                packetLength = atempDataByte;
+                packetLength = decodedByte;
                 packetState = PACKET_STATES.PACKET_LENGTH_B;
                 return;
             case PACKET_STATES.PACKET_LENGTH_B:
                 // The length is two 4-bit nibbles, low first, so it is 0 to 255. It counts the
                 // data bytes plus one for the checksum, which makes a length of 1 an empty packet.
-                packetLength += atempDataByte * 16;
+                packetLength += decodedByte * 16;
                 calcChecksum -= (byte) packetLength;
                 if (packetLength < 1) {
                     reset_L0();
@@ -529,13 +523,13 @@ namespace FENLAFEN.Audio
                 }
                 return;
             case PACKET_STATES.MSG_LSB:
-                rxData[rxDataIndex] = atempDataByte;
+                rxData[rxDataIndex] = decodedByte;
                 packetState = PACKET_STATES.MSG_MSB;
                 return;
             case PACKET_STATES.MSG_MSB:
                 // Adding the high nibble times 16 relies on the slot holding only the low nibble
                 // written in MSG_LSB.
-                rxData[rxDataIndex] += (byte) (atempDataByte * 16);
+                rxData[rxDataIndex] += (byte) (decodedByte * 16);
                 calcChecksum -= rxData[rxDataIndex];
                 packetBytesSoFar++;
                 rxDataIndex++;
@@ -548,11 +542,11 @@ namespace FENLAFEN.Audio
                 }
                 return;
             case PACKET_STATES.CHECKSUM_LSB:
-                rcvdChecksum = atempDataByte;
+                rcvdChecksum = decodedByte;
                 packetState = PACKET_STATES.CHECKSUM_MSB;
                 return;
             case PACKET_STATES.CHECKSUM_MSB:
-                rcvdChecksum += (byte) (atempDataByte * 16);
+                rcvdChecksum += (byte) (decodedByte * 16);
                 mReceivedWholePacket = true;
                 if (intraPacketTimeoutStarted == true) {
                     cancelIntraPacketTimeout();
@@ -596,12 +590,6 @@ namespace FENLAFEN.Audio
             incrementExpectedPacketNumber();
             if (lastPacketReceived) 
             {
-                // The hex string built here is not used afterwards.
-                string data = "";
-                for (int i = 0; i < rxDataIndex; ++i) 
-                {
-                    data += string.Format("{0:X2}", rxData[i]);
-                }
                 byte[] rxBytes = new byte[rxDataIndex];
                 Array.Copy(rxData, rxBytes, rxDataIndex);
 
