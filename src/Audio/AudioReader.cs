@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using FENLAFEN.Audio;
 using FENLAFEN.LogAnalysis;
 
 namespace FENLAFEN.Audio
@@ -635,9 +633,9 @@ namespace FENLAFEN.Audio
             if (m_command.Length > 0) {
                 byte[] commandBytes = hexStringToByteArray(m_command);
                 if (commandBytes.Length > 0) {
-                    // Frame size: 6 preamble bytes plus id and number (2 = 12 minus the 10
-                    // below?), 2 length, 2 per data byte, 2 checksum and 2 trailing bytes. For 3
-                    // data bytes that is 12 + 6 + 2 = 20 bytes.
+                    // Frame size: 6 preamble bytes, id, number, 2 length and 2 checksum bytes
+                    // make 12, plus 2 per data byte and 2 trailing bytes. For 3 data bytes that is
+                    // 12 + 6 + 2 = 20 bytes.
                     var length = 12 + commandBytes.Length * 2 + 2;
                     byte[] message = new byte[length];
                     buildMessage(message, 0, commandBytes, commandBytes.Length);
@@ -690,12 +688,12 @@ namespace FENLAFEN.Audio
                     {
                         byte[] newPlaybackBuffer = new byte[m_commandBufferSize * 2];
                         {
-                            Int16 valor;
+                            Int16 value;
                             for (int i = 0; i < m_commandBufferSize; ++i)
                             {
-                                valor = m_commandBuffer[i];
-                                newPlaybackBuffer[i * 2] = (byte)(valor);
-                                newPlaybackBuffer[i * 2 + 1] = (byte)(valor >> 8);
+                                value = m_commandBuffer[i];
+                                newPlaybackBuffer[i * 2] = (byte)(value);
+                                newPlaybackBuffer[i * 2 + 1] = (byte)(value >> 8);
                             }
                         }
                         // Samples are little-endian 16-bit. The channel flag is the opposite of
@@ -717,7 +715,7 @@ namespace FENLAFEN.Audio
                     var length = 12 + commandBytes.Length * 2 + 2;
                     byte[] message = new byte[length];
                     buildMessage(message, 0, commandBytes, commandBytes.Length);
-                    Int16 level=0; // Short
+                    Int16 level=0;
                     int index = 0;
                     float bitsPerByte = 10f;
                     float samplesPerBit = m_configuration.getOutputSamplesPerBit();
@@ -731,16 +729,16 @@ namespace FENLAFEN.Audio
                     m_commandBuffer = new Int16[m_commandBufferSize];
 
                     for (int i = 0; i < length; ++i) {
-                        Int16 nextByte = message[i]; // Short
+                        Int16 nextByte = message[i];
                         nextByte <<= 1;
                         nextByte |= 0x200;
                         var bit = 0x01;
                         float startSample = i * bitsPerByte * samplesPerBit;
                         for (float j = 0; j < bitsPerByte+0.5f; ++j) {
                             if ((nextByte & bit) == bit) {
-                                level = (short)(32767); /*HIGH*/
+                                level = short.MaxValue; /*HIGH*/
                             } else {
-                                level = (short)(-32768); /*LOW*/
+                                level = short.MinValue; /*LOW*/
                             }
                             var startIndex = startSample + samplesPerBit * j;
                             for (float k = 0; k < samplesPerBit+0.5f; ++k)
@@ -758,7 +756,6 @@ namespace FENLAFEN.Audio
                         }
                     }
                     // inverted copy
-                    level = -32768;
                     for (int i = 0; i < length; ++i) 
                     {
                         short nextByte = message[i];
@@ -770,10 +767,10 @@ namespace FENLAFEN.Audio
                         {
                             if ((nextByte & bit) == bit) 
                             {
-                                level = (short) (-32768); /*HIGH*/
+                                level = short.MinValue; /*HIGH*/
                             } else 
                             {
-                                level = (short) 32767; /*Low*/
+                                level = short.MaxValue; /*Low*/
                             }
                             var startIndex = startSample + samplesPerBit * j;
                             for (float k = 0; k < samplesPerBit + 0.5; ++k)
@@ -789,7 +786,7 @@ namespace FENLAFEN.Audio
                     m_commandIndex = 0;
                     if (m_commandBufferSize > 0) 
                     {
-                        byte[] newPlaybackBuffer = new byte[(int)(m_commandBufferSize * 2)];
+                        byte[] newPlaybackBuffer = new byte[m_commandBufferSize * 2];
                         {
                             short value;
                             for (int i = 0; i < m_commandBufferSize; ++i)
@@ -826,49 +823,49 @@ namespace FENLAFEN.Audio
             for (int i = numPrefixPadding; i < numPrefix; ++i) {
                 message[i] = 0xF0;
             }
-            message[6] = PACKET_ID_LAST;
+            message[numPrefix] = PACKET_ID_LAST;
             // Everything after the id is sent as MANCHESTER_BYTE entries, one per 4-bit nibble,
             // low nibble first. This is the reverse of decodeManchesterByte.
-            message[7] = MANCHESTER_BYTE[pNum&15];
+            message[numPrefix+numPacketId] = MANCHESTER_BYTE[pNum&15];
             // The length sent is dataLength + 1, counting the checksum byte the way the receiver
             // does.
             buildMessageDataLength(message, numPrefix+numPacketId+numpNum, numPrefix+numPacketId+numpNum+1, (byte) (dataLength+1));
             buildMessageData(message, numPrefix+numPacketId+numpNum+numPacketLength, data, dataLength);
             calcResponseChksum(message, numPrefix + numPacketId + numpNum + numPacketLength + dataLength*2,
-                (byte)pNum, 0x69, (byte)(dataLength + 1), data, dataLength);
+                (byte)pNum, PACKET_ID_STANDARD, (byte)(dataLength + 1), data, dataLength);
             message[numPrefix+numPacketId+numpNum+numPacketLength+numMessageTail+dataLength*2] = 0xF0;
             message[numPrefix+numPacketId+numpNum+numPacketLength+numMessageTail+dataLength*2 + 1] = 0xF0;
         }
 
         static void buildMessageDataLength(byte[] message, int indexLo, int indexHi, byte len)
         {
-            byte lo = (byte)((int)len & (byte) 0x0f);
-            byte hi = (byte)(((int)len>>4) & (byte) 0x0f);
-            message[indexLo] = MANCHESTER_BYTE[(int)lo];
-            message[indexHi] = MANCHESTER_BYTE[(int)hi];
+            byte lo = (byte)(len & 0x0f);
+            byte hi = (byte)((len>>4) & 0x0f);
+            message[indexLo] = MANCHESTER_BYTE[lo];
+            message[indexHi] = MANCHESTER_BYTE[hi];
         }
 
         static void buildMessageData(byte[] message, int indexData, byte[] data, int dataLength) 
         {
             for (int i = 0; i < dataLength; ++i) {
-                message[indexData + i*2] = MANCHESTER_BYTE[(int)data[i] & 0x0f];
-                message[indexData + i*2 + 1] = MANCHESTER_BYTE[(int)data[i]>>4 & 0x0f];
+                message[indexData + i*2] = MANCHESTER_BYTE[data[i] & 0x0f];
+                message[indexData + i*2 + 1] = MANCHESTER_BYTE[data[i]>>4 & 0x0f];
             }
         }
 
         static void calcResponseChksum(byte[] message, int indexData, byte num, byte pid, byte len, byte[] data, int dataLength) 
         {
-            var chksum = (int) (pid + num + len);
+            int chksum = pid + num + len;
             for (int i = 0; i < dataLength; ++i) {
                 chksum += data[i];
             }
             // Negating the sum makes the receiver's subtraction-based checksum match. Only the low
             // 8 bits are sent, as two nibbles.
-            var chksum2 = (int) (0 - chksum);
-            byte hi = (byte) ((int)chksum2 >> 4 & (byte) 0x0f);
+            int negatedChksum = -chksum;
+            byte hi = (byte) (negatedChksum >> 4 & 0x0f);
             message[indexData + 1] = MANCHESTER_BYTE[hi];
-            byte lo = (byte) ((int)chksum2 & (byte) 0x0f);
-            message[indexData] = MANCHESTER_BYTE[(int)lo];
+            byte lo = (byte) (negatedChksum & 0x0f);
+            message[indexData] = MANCHESTER_BYTE[lo];
         }
 
 
