@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
 using System.Threading.Tasks;
-using FENLAFEN;
-using FENLAFEN.Audio;
 using FENLAFEN.Audio.Interfaces;
 using FENLAFEN.Audio.Common;
 
@@ -116,33 +113,31 @@ namespace FENLAFEN.Audio
             // used for square wave
             bool tIsPositiveHalfWave = true;
 
-            int tSampleIndex = 0;
-            int tSampleRate = 0;
+            int tFrameIndex = 0;
 
             // size  = renderSampleRate * 2(left and right channel) * sizeof(INT16) / 10 (every 1/10 of a sec),
             // and one whole oscillation below 10 Hz
-            int tTotalPlayBackSamples = tSamplesPerOscillation * 2 * 2 * Math.Max(1, waveFreq / 10);
+            int tTotalPlayBackBytes = tSamplesPerOscillation * 2 * 2 * Math.Max(1, waveFreq / 10);
 
-            m_loopedPlaybackBuffer = new byte[tTotalPlayBackSamples];
+            m_loopedPlaybackBuffer = new byte[tTotalPlayBackBytes];
 
             // Each step writes one 4-byte frame, so stopping 3 bytes early keeps tIndex + 3 inside
             // the buffer.
-            for (int tIndex = 0; tIndex < tTotalPlayBackSamples - 3; tIndex += 4)
+            for (int tIndex = 0; tIndex < tTotalPlayBackBytes - 3; tIndex += 4)
             {
                 if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE)
                 {
-                    // tSampleRate counts the frames written so far, so t is their time in seconds.
-                    double t = (double)tSampleRate / (double)renderSampleRate;
+                    // tFrameIndex counts the frames written so far, so t is their time in seconds.
+                    double t = (double)tFrameIndex / renderSampleRate;
 
-                    tWaveVal = (short)(Math.Sin(2.0 * Math.PI * (double)waveFreq * t) * tSquareWaveMax);
+                    tWaveVal = (short)(Math.Sin(2.0 * Math.PI * waveFreq * t) * tSquareWaveMax);
                 }
                 else
                 {
                     // The toggle starts true and flips on the first frame, so the square wave
                     // begins at the maximum and then alternates every half wave.
-                    if(tSampleRate % tHalfWaveThreshold == 0)
+                    if(tFrameIndex % tHalfWaveThreshold == 0)
                     {
-                        tSampleIndex = 0;
                         tIsPositiveHalfWave = !tIsPositiveHalfWave;
 
                         if(tIsPositiveHalfWave)
@@ -162,9 +157,7 @@ namespace FENLAFEN.Audio
                 m_loopedPlaybackBuffer[tIndex + 2] = (byte)tWaveVal;
                 m_loopedPlaybackBuffer[tIndex + 3] = (byte)(tWaveVal >> 8);
 
-                tSampleRate += 1;
-
-                tSampleIndex += 1;
+                tFrameIndex += 1;
             }
         }
 

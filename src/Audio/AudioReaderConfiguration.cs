@@ -193,7 +193,7 @@ namespace FENLAFEN.Audio
 				// The fallback ratio is sample rate over baud, for example 22050 / 7350 = 3. A
 				// baud of zero gives infinity rather than an exception, because this is float
 				// division.
-				float output_samples_per_bit = ((float)config.getOutputSampleRateInHz() / (float)config.getReaderBaud());
+				float output_samples_per_bit = ((float)config.getOutputSampleRateInHz() / config.getReaderBaud());
 				config.setOutputSamplesPerBit(output_samples_per_bit);
 			}
 				
@@ -245,10 +245,10 @@ namespace FENLAFEN.Audio
 			{
 				// This is the general case for any other baud or rate. At 48000 Hz and 9600 baud
 				// the ratio is 5 samples per bit.
-				float samples_per_bit = ((float)config.getInputSampleRateInHz() / (float)config.getReaderBaud());
+				float samples_per_bit = ((float)config.getInputSampleRateInHz() / config.getReaderBaud());
 				config.setSamplesPerBit(samples_per_bit);
 				
-				config.setHalfBitLimit((float)(config.getSamplesPerBit() / 2.0f));
+				config.setHalfBitLimit(config.getSamplesPerBit() / 2.0f);
 				
 				// Sync lasts 5 bits. The window is floored on the low side and ceiled on the high
 				// side, so it never shrinks below the exact span. With 5 samples per bit, 25
@@ -258,7 +258,7 @@ namespace FENLAFEN.Audio
 				config.setLowerSyncSampleLimit((int)(Math.Floor(sample_per_5_bits) - Math.Floor(sample_per_half_byte_margin)));
 				config.setUpperSyncSampleLimit((int)(Math.Ceiling(sample_per_5_bits) + Math.Ceiling(sample_per_half_byte_margin)));
 				
-				config.setLower3BitLimit((float)(samples_per_bit / 2.0f));
+				config.setLower3BitLimit(samples_per_bit / 2.0f);
 				// The 3-bit range runs from half a bit to 3.5 bits, for example 2.5..17.5 at 5
 				// samples per bit.
 				config.setUpper3BitLimit((float)(samples_per_bit * 3.5));
@@ -1092,16 +1092,16 @@ namespace FENLAFEN.Audio
 		/// </summary>
 		public void setConfigurationParams(string configParams) 
 		{
-			string[] comaSplit = configParams.Split(new char[]{','}, StringSplitOptions.RemoveEmptyEntries);
+			string[] commaSplit = configParams.Split(new char[]{','}, StringSplitOptions.RemoveEmptyEntries);
 
-			if (comaSplit.Length > 0) 
+			if (commaSplit.Length > 0) 
 			{
 				// Config should be like INPUT_SAMPLE_RATE_IN_HZ=44100
 				char[] equalTokens = new char[]{'='};
 				
-				for (int i = 0; i < comaSplit.Length; i++) 
+				for (int i = 0; i < commaSplit.Length; i++) 
 				{
-					string[] nameValue = comaSplit[i].Split(equalTokens, StringSplitOptions.RemoveEmptyEntries);
+					string[] nameValue = commaSplit[i].Split(equalTokens, StringSplitOptions.RemoveEmptyEntries);
 					
 					if (nameValue.Length == 2)
 					{
