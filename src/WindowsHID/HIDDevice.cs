@@ -202,9 +202,7 @@ namespace FENLAFEN.WindowsHID
                     int nRead = m_inputReportLength;
                     try
                     {
-                        System.Threading.Tasks.Task<int> readTask = m_fileStream.ReadAsync(m_arrInputReport, 0, m_inputReportLength, m_cancellationTokenSource.Token);
-                        await readTask;
-                        nRead = readTask.Result;
+                        nRead = await m_fileStream.ReadAsync(m_arrInputReport, 0, m_inputReportLength, m_cancellationTokenSource.Token);
                     }
                     catch (System.Threading.Tasks.TaskCanceledException ex)
                     {
@@ -274,7 +272,7 @@ namespace FENLAFEN.WindowsHID
             {
                 try
                 {
-                    byte[] arrFeatureReportData = BuildFeatureReporData(reportId, data);
+                    byte[] arrFeatureReportData = BuildFeatureReportData(reportId, data);
 
                     success = Win32HID.HidD_SetFeature(m_hHandle, arrFeatureReportData, arrFeatureReportData.Length);
                     if (success)
@@ -290,7 +288,7 @@ namespace FENLAFEN.WindowsHID
         protected bool GetFeatureReport(Byte reportId)
         {
             bool success = false;
-            byte[] arrFeatureReportData = BuildFeatureReporData(reportId, null);
+            byte[] arrFeatureReportData = BuildFeatureReportData(reportId, null);
 
 
             success = Win32HID.HidD_GetFeature(m_hHandle, arrFeatureReportData, arrFeatureReportData.Length);
@@ -326,7 +324,7 @@ namespace FENLAFEN.WindowsHID
         /// from byte 1. Data longer than m_featureReportLength - 1 makes Array.Copy throw, and
         /// SetFeatureReport catches that.
         /// </summary>
-        protected byte[] BuildFeatureReporData(Byte reportId, Byte[] data)
+        protected byte[] BuildFeatureReportData(Byte reportId, Byte[] data)
         {
             byte[] arrFeatureReportData = new Byte[m_featureReportLength];
             Array.Clear(arrFeatureReportData, 0, m_featureReportLength);

@@ -26,11 +26,11 @@ namespace FENLAFEN.WindowsHID
         /// </summary>
         internal byte GetFeatureReportId()
         {
-            byte id_ = 0;
+            byte reportId = 0;
             if (m_devicePID == MTDeviceConstants.PID_EMV_SWIPE || m_devicePID == MTDeviceConstants.PID_EMV || m_devicePID == MTDeviceConstants.PID_ODM_BOOTLOADER ||
                 m_devicePID == MTDeviceConstants.PID_TDYNAMO || m_devicePID == MTDeviceConstants.PID_KDYNAMO || m_devicePID == MTDeviceConstants.PID_DYNAWAVE || m_devicePID == MTDeviceConstants.PID_IDYNAMO6)
-                id_ = 1;
-            return id_;
+                reportId = 1;
+            return reportId;
         }
 
         internal bool isOutputChannelConfigurable()
@@ -43,18 +43,18 @@ namespace FENLAFEN.WindowsHID
 
         internal bool IsDeviceEMV()
         {
-            bool b = false;
+            bool bEMV = false;
             if (m_devicePID == MTDeviceConstants.PID_EMV_SWIPE || m_devicePID == MTDeviceConstants.PID_EMV || m_devicePID == MTDeviceConstants.PID_TDYNAMO || m_devicePID == MTDeviceConstants.PID_KDYNAMO || m_devicePID == MTDeviceConstants.PID_DYNAWAVE || m_devicePID == MTDeviceConstants.PID_IDYNAMO6)
-                b = true;
-            return b;
+                bEMV = true;
+            return bEMV;
         }
 
         internal bool IsDeviceOEM()
         {
-            bool b = false;
+            bool bOEM = false;
             if (m_devicePID == MTDeviceConstants.PID_EMV)
-                b = true;
-            return b;
+                bOEM = true;
+            return bOEM;
         }
 
         internal String getDevicePMValue()
@@ -112,25 +112,25 @@ namespace FENLAFEN.WindowsHID
         {
             MTDeviceFeatures features = new MTDeviceFeatures();
             features.MSR = true;
-            ushort devicePID_ = GetDevicePID(path);;
-            if (devicePID_ == MTDeviceConstants.PID_EMV_SWIPE)
+            ushort devicePID = GetDevicePID(path);
+            if (devicePID == MTDeviceConstants.PID_EMV_SWIPE)
             {
                 features.Contact = true;
                 features.BatteryBackedClock = true;
             }
-            else if (devicePID_ == MTDeviceConstants.PID_EMV)
+            else if (devicePID == MTDeviceConstants.PID_EMV)
             {
                 features.MSR = true;
                 features.Contact = true;
                 features.Contactless = true;
             }
-            else if (devicePID_ == MTDeviceConstants.PID_TDYNAMO || devicePID_ == MTDeviceConstants.PID_KDYNAMO || devicePID_ == MTDeviceConstants.PID_IDYNAMO6)
+            else if (devicePID == MTDeviceConstants.PID_TDYNAMO || devicePID == MTDeviceConstants.PID_KDYNAMO || devicePID == MTDeviceConstants.PID_IDYNAMO6)
             {
                 features.Contact = true;
                 features.Contactless = true;
                 features.MSRPowerSaver = true;
             }
-            else if (devicePID_ == MTDeviceConstants.PID_DYNAWAVE)
+            else if (devicePID == MTDeviceConstants.PID_DYNAWAVE)
             {
                 features.MSR = false;
                 features.Contactless = true;
@@ -177,8 +177,8 @@ namespace FENLAFEN.WindowsHID
         /// </summary>
         internal bool SendData(byte[] data)
         {
-            byte id_ = GetFeatureReportId();
-            return SetFeatureReport(id_, data);
+            byte reportId = GetFeatureReportId();
+            return SetFeatureReport(reportId, data);
         }
 
         protected override void HandleFeatureReportDataReceived(byte[] data)
